@@ -97,7 +97,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
             {
                 using (Process currentProcess = Process.GetCurrentProcess())
                 {
-                    readyFilePath = Path.Combine(new FileInfo(currentProcess.MainModule.FileName).DirectoryName, "ready.dat");
+                    readyFilePath = Path.Combine(new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName, "ready.dat");
                 }
             }
             catch { }
@@ -280,7 +280,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
 
                 using (Process currentProcess = Process.GetCurrentProcess())
                 {
-                    exePath = Path.GetDirectoryName(currentProcess.MainModule.FileName);
+                    exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 }
 
                 string systemId = SystemIdGenerator.GetSystemId();
@@ -349,7 +349,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
 
             using (Process currentProcess = Process.GetCurrentProcess())
             {
-                processModulePath = currentProcess.MainModule.FileName;
+                processModulePath = Assembly.GetExecutingAssembly().Location;
             }
 
             DirectoryInfo coresDirectory = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(processModulePath), "Cores"));
@@ -483,6 +483,22 @@ namespace BelvoVik.Tac.ClientServices.HostCore
 
         private void UnloadNotUsedCores()
         {
+            lock (CoreList)
+            {
+                List<string> coreIds = new List<string>();
+                coreIds.AddRange(CoreList.Keys);
+
+                foreach (string coreId in coreIds)
+                {
+                    CoreHost coreHost = CoreList[coreId];
+
+                    if (coreHost != _defaultCore && DateTime.UtcNow.Subtract(coreHost.LastAccess).TotalMilliseconds > TimeToUnloadCore)
+                    {
+                        Log.TraceEvent(TraceEventType.Information, 0, "Unloading not used core \"" + coreId + "\".");
+                        StopCore(coreId);
+                    }
+                }
+            }
         }
 
         private bool TryLoadNewCore(string newCoreDirectoryPath)
@@ -639,7 +655,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
                 using (Process currentProcess = Process.GetCurrentProcess())
                 {
                     // Delete readiness file
-                    File.Delete(Path.Combine(new FileInfo(currentProcess.MainModule.FileName).DirectoryName, "ready.dat"));
+                    File.Delete(Path.Combine(new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName, "ready.dat"));
                 }
             }
             catch { }
@@ -678,49 +694,54 @@ namespace BelvoVik.Tac.ClientServices.HostCore
 
                 foreach (string coreId in coreIds)
                 {
-                    CoreHost coreHost = CoreList[coreId];
-
-                    try
-                    {
-                        coreHost.Core.Stop();
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.TraceEvent(TraceEventType.Warning, 0, "Engine stop error (core \"" + coreId + "\"). Error: " + ex);
-                    }
-
-                    foreach (string otherCoreId in CoreList.Keys)
-                    {
-                        if (otherCoreId != coreId)
-                        {
-                            try
-                            {
-                                CoreList[otherCoreId].Core.OnCoreRemoved(coreHost.Core);
-                            }
-                            catch (Exception ex)
-                            {
-                                Log.TraceEvent(TraceEventType.Warning, 0, "Engine stop error (core \"" + coreId + "\", other \"" + otherCoreId + "\"). Error: " + ex);
-                            }
-                        }
-                    }
-
-                    try
-                    {
-                        if (coreHost.CoreDomain.FriendlyName != null &&
-                            coreHost.CoreDomain.FriendlyName.StartsWith("Core-") &&
-                            coreHost.CoreDomain.FriendlyName != AppDomain.CurrentDomain.FriendlyName)
-                        {
-                            AppDomain.Unload(coreHost.CoreDomain);
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.TraceEvent(TraceEventType.Warning, 0, "Engine stop error (core \"" + coreId + "\", domain). Error: " + ex);
-                    }
-
-                    CoreList.Remove(coreId);
+                    StopCore(coreId);
                 }
             }
+        }
+
+        private static void StopCore(string coreId)
+        {
+            CoreHost coreHost = CoreList[coreId];
+
+            try
+            {
+                coreHost.Core.Stop();
+            }
+            catch (Exception ex)
+            {
+                Log.TraceEvent(TraceEventType.Warning, 0, "Engine stop error (core \"" + coreId + "\"). Error: " + ex);
+            }
+
+            foreach (string otherCoreId in CoreList.Keys)
+            {
+                if (otherCoreId != coreId)
+                {
+                    try
+                    {
+                        CoreList[otherCoreId].Core.OnCoreRemoved(coreHost.Core);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.TraceEvent(TraceEventType.Warning, 0, "Engine stop error (core \"" + coreId + "\", other \"" + otherCoreId + "\"). Error: " + ex);
+                    }
+                }
+            }
+
+            try
+            {
+                if (coreHost.CoreDomain.FriendlyName != null &&
+                    coreHost.CoreDomain.FriendlyName.StartsWith("Core-") &&
+                    coreHost.CoreDomain.FriendlyName != AppDomain.CurrentDomain.FriendlyName)
+                {
+                    AppDomain.Unload(coreHost.CoreDomain);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.TraceEvent(TraceEventType.Warning, 0, "Engine stop error (core \"" + coreId + "\", domain). Error: " + ex);
+            }
+
+            CoreList.Remove(coreId);
         }
         
         private static FileStream GetCoreDllStreamValidated(string coreDllPath)
@@ -729,7 +750,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
 
             Log.TraceEvent(TraceEventType.Verbose, 0, "Loading core from: \"" + coreDllPath + "\"");
 
-            string processModulePath = Process.GetCurrentProcess().MainModule.FileName;
+            string processModulePath = Assembly.GetExecutingAssembly().Location;
 
             FileStream fileStream = null;
             bool success = false;
@@ -770,7 +791,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
                 }
 
                 // Create stream
-                fileStream = new FileStream(dllFileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
+                fileStream = new FileStream(dllFileInfo.FullName, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
 
                 // Lock all. From now we are definitely sure that no body change file..
                 fileStream.Lock(0, dllFileInfo.Length);
@@ -870,6 +891,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
 
                 AppDomainSetup domainSetup = new AppDomainSetup();
                 domainSetup.ShadowCopyFiles = "true";
+                domainSetup.ApplicationBase = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 // Specifying shadow copy path so that the core will be loaded from one static place (otherwise will be loaded from numerous domain spaces)
                 domainSetup.CachePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "DllCache");
@@ -992,7 +1014,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
                 Log.TraceEvent(TraceEventType.Verbose, 0, "Default core start.");
             }
 
-            FileInfo processFile = new FileInfo(Process.GetCurrentProcess().MainModule.FileName);
+            FileInfo processFile = new FileInfo(Assembly.GetExecutingAssembly().Location);
 
             FileInfo coreDllFileInfo = null;
             foreach (FileInfo file in processFile.Directory.GetFiles("*.dll"))

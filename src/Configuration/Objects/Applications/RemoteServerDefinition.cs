@@ -25,6 +25,23 @@ namespace BelvoVik.Tac.Configuration.Objects.Applications
             PortStart = portStart;
             Subnet = subnet;
             _type = type;
+
+            if (ipAddress != null)
+            {
+                // A single address is the network of the single address mask
+                byte[] address = ipAddress.GetAddressBytes();
+                byte[] mask = (subnet ?? Subnet255).GetAddressBytes();
+                byte[] start = new byte[address.Length];
+                byte[] end = new byte[address.Length];
+                for (int i = 0; i < address.Length; i++)
+                {
+                    start[i] = (byte)(address[i] & mask[i]);
+                    end[i] = (byte)(start[i] | ~mask[i]);
+                }
+
+                IpAddressStart = new IPAddress(start);
+                IpAddressEnd = new IPAddress(end);
+            }
         }
 
         public String HostName { get; private set; }
