@@ -8,4 +8,8 @@ set -e
 cd "$(dirname "$0")"
 export WINTRUST_CAFILE=${WINTRUST_CAFILE:-$PWD/out/codesign/cert.pem}
 cd "${1:-out/host}"
+# A service that ended on its own (exit -1) leaves its lock file behind, and mono-service would not start again
+if [ -f service.lock ] && ! kill -0 "$(cat service.lock)" 2>/dev/null; then
+    rm service.lock
+fi
 exec mono /usr/lib/mono/4.5/mono-service.exe -l:"$PWD/service.lock" BelvoVik.Tac.ClientServices.HostCore.exe

@@ -96,7 +96,7 @@ namespace BelvoVik.Tac.ClientServices.Tests
         }
 
         [Fact]
-        public void RestartNeededStopsAndExitsWithMinusOne()
+        public void RestartNeededExitsWithMinusOneAndStartsAgain()
         {
             using (HostRun host = new HostRun())
             {
@@ -106,6 +106,10 @@ namespace BelvoVik.Tac.ClientServices.Tests
                 Assert.Equal(255, host.ExitCode);
                 Assert.Contains("Engine stop command completed.", host.Log);
                 Assert.False(host.IsReady);
+
+                // As a service manager restarts it
+                host.Start();
+                Assert.True(host.IsReady, host.Log);
             }
         }
     }
