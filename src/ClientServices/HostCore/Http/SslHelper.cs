@@ -10,6 +10,7 @@ using BelvoVik.Tac.ClientServices.Shared;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
@@ -30,6 +31,8 @@ namespace BelvoVik.Tac.ClientServices.HostCore.Http
 
         private const uint PvkKeyExchange = 1;
 
+        private const int KeySize = 2048;
+
         private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
 
         /// <summary>
@@ -40,8 +43,17 @@ namespace BelvoVik.Tac.ClientServices.HostCore.Http
             SecureRandom random = new SecureRandom();
 
             RsaKeyPairGenerator keyPairGenerator = new RsaKeyPairGenerator();
-            keyPairGenerator.Init(new KeyGenerationParameters(random, 2048));
-            AsymmetricCipherKeyPair keyPair = keyPairGenerator.GenerateKeyPair();
+            keyPairGenerator.Init(new KeyGenerationParameters(random, KeySize));
+
+            // Mono pads the key's private values to full length for its TLS, which then refuses a value that begins with a zero byte: make another key
+            AsymmetricCipherKeyPair keyPair;
+            RsaPrivateCrtKeyParameters privateKey;
+            do
+            {
+                keyPair = keyPairGenerator.GenerateKeyPair();
+                privateKey = (RsaPrivateCrtKeyParameters)keyPair.Private;
+            }
+            while (privateKey.Exponent.BitLength <= KeySize - 8 || privateKey.DP.BitLength <= KeySize / 2 - 8 || privateKey.DQ.BitLength <= KeySize / 2 - 8 || privateKey.QInv.BitLength <= KeySize / 2 - 8);
 
             X509Name name = new X509Name(subject);
             X509V3CertificateGenerator certificateGenerator = new X509V3CertificateGenerator();
