@@ -17,6 +17,8 @@ namespace BelvoVik.Tac.ClientServices.Tests
                 host.Start();
                 string url = "http://localhost:" + host.Port + "/";
 
+                // A core folder that never gets ready.dat holds back none dropped after it
+                Directory.CreateDirectory(Path.Combine(host.Dir, "Cores", "v1-5-0-0"));
                 DropCore(host, Path.Combine(HostRun.Out, "cores", "v2-0-0-0"));
                 host.WaitForLog("Core load done. ID: v2-0-0-0.");
 

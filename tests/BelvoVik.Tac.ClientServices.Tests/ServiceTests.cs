@@ -96,6 +96,21 @@ namespace BelvoVik.Tac.ClientServices.Tests
         }
 
         [Fact]
+        public void MissingDefaultCoreEndsTheService()
+        {
+            using (HostRun host = new HostRun())
+            {
+                File.Delete(Path.Combine(host.Dir, HostRun.CoreDllName));
+
+                host.Start();
+                HostRun.Wait(() => host.HasExited, "the end of the process");
+
+                Assert.Contains("Unable to find path to default Core DLL.", host.Log);
+                Assert.False(host.IsReady);
+            }
+        }
+
+        [Fact]
         public void RestartNeededExitsWithMinusOneAndStartsAgain()
         {
             using (HostRun host = new HostRun())

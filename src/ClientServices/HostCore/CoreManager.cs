@@ -201,6 +201,8 @@ namespace BelvoVik.Tac.ClientServices.HostCore
             catch (Exception ex)
             {
                 Log.TraceEvent(TraceEventType.Error, 0, "Failed to start default core:\n{0}", ex);
+                Trace.Flush();
+                Environment.Exit(-1);
             }
 
             if (_shouldStop)
@@ -413,9 +415,9 @@ namespace BelvoVik.Tac.ClientServices.HostCore
             Log.TraceEvent(TraceEventType.Verbose, 0, "Global event monitor start.");
 
             DateTime lastPing = DateTime.MinValue;
-            try
+            while (true)
             {
-                while (true)
+                try
                 {
                     if (_shouldStop)
                     {
@@ -444,12 +446,20 @@ namespace BelvoVik.Tac.ClientServices.HostCore
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(newCoreDirectoryPath) && TryLoadNewCore(newCoreDirectoryPath))
+                    if (!string.IsNullOrEmpty(newCoreDirectoryPath))
                     {
+                        bool isLoaded = TryLoadNewCore(newCoreDirectoryPath);
+
                         // Dequeing the first directory name (if any are available)
                         lock (NewCoresDirectories)
                         {
                             NewCoresDirectories.Dequeue();
+
+                            // A directory that is not ready yet waits behind the others; a deleted one is dropped
+                            if (!isLoaded && Directory.Exists(newCoreDirectoryPath))
+                            {
+                                NewCoresDirectories.Enqueue(newCoreDirectoryPath);
+                            }
                         }
                     }
 
@@ -469,13 +479,14 @@ namespace BelvoVik.Tac.ClientServices.HostCore
                         Trace.Flush();
                         Environment.Exit(-1);
                     }
-
-                    Thread.Sleep(500);
                 }
-            }
-            catch (Exception ex)
-            {
-                Log.TraceEvent(TraceEventType.Verbose, 0, "Global event monitor generic error. Error: " + ex);
+                catch (Exception ex)
+                {
+                    // An error ends only this round: the monitor goes on loading and unloading cores
+                    Log.TraceEvent(TraceEventType.Verbose, 0, "Global event monitor generic error. Error: " + ex);
+                }
+
+                Thread.Sleep(500);
             }
 
             Log.TraceEvent(TraceEventType.Verbose, 0, "Global event monitor exit.");

@@ -140,7 +140,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore.Http
                                 stream.Write(buf, 0, read);
 
                                 totalRead += read;
-                                if (totalRead >= MaxRequestBodySize)
+                                if (totalRead > MaxRequestBodySize)
                                 {
                                     throw new InvalidOperationException(@"Request body size is larger than allowed.");
                                 }
@@ -160,6 +160,9 @@ namespace BelvoVik.Tac.ClientServices.HostCore.Http
             {
                 log.Warning("HttpRequest.cstor(). ID: " + this._uniqueId + ". " 
                     + " Unable to process request body. Error: " + ex + ".");
+
+                // A body that could not be read fails the request: it is not handed on as a request without a body
+                throw;
             }
 
 

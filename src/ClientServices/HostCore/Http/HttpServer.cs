@@ -205,6 +205,12 @@ namespace BelvoVik.Tac.ClientServices.HostCore.Http
                 {
                     Monitor.Warning("{0}: Request processing error (EndGetContext): " + ex.Message + ".", @"0");
                 }
+
+                // A failed request ends only itself: the server goes on accepting the next ones
+                if (!_stopFlag)
+                {
+                    Listener.BeginGetContext(EndGetContext, null);
+                }
             }
         }
 
