@@ -214,7 +214,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
             {
                 #region Startup Extra Cores
 
-                if (!StartExtaCores())
+                if (!StartExtraCores())
                 {
                     Trace.Flush();
                     Environment.Exit(-1);
@@ -345,7 +345,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
 
         #endregion
 
-        private bool StartExtaCores()
+        private bool StartExtraCores()
         {
             string processModulePath;
 
