@@ -95,10 +95,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
 
             try
             {
-                using (Process currentProcess = Process.GetCurrentProcess())
-                {
-                    readyFilePath = Path.Combine(new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName, "ready.dat");
-                }
+                readyFilePath = Path.Combine(new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName, "ready.dat");
             }
             catch { }
 
@@ -280,10 +277,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
 
                 string exePath;
 
-                using (Process currentProcess = Process.GetCurrentProcess())
-                {
-                    exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                }
+                exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 string systemId = SystemIdGenerator.GetSystemId();
 
@@ -349,10 +343,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
         {
             string processModulePath;
 
-            using (Process currentProcess = Process.GetCurrentProcess())
-            {
-                processModulePath = Assembly.GetExecutingAssembly().Location;
-            }
+            processModulePath = Assembly.GetExecutingAssembly().Location;
 
             DirectoryInfo coresDirectory = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(processModulePath), "Cores"));
             if (!coresDirectory.Exists)
@@ -663,11 +654,8 @@ namespace BelvoVik.Tac.ClientServices.HostCore
 
             try
             {
-                using (Process currentProcess = Process.GetCurrentProcess())
-                {
-                    // Delete readiness file
-                    File.Delete(Path.Combine(new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName, "ready.dat"));
-                }
+                // Delete readiness file
+                File.Delete(Path.Combine(new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName, "ready.dat"));
             }
             catch { }
 
