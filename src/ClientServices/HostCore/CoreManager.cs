@@ -275,9 +275,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
             {
                 #region Get Certificate File Name
 
-                string exePath;
-
-                exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 string systemId = SystemIdGenerator.GetSystemId();
 
@@ -341,9 +339,7 @@ namespace BelvoVik.Tac.ClientServices.HostCore
 
         private bool StartExtraCores()
         {
-            string processModulePath;
-
-            processModulePath = Assembly.GetExecutingAssembly().Location;
+            string processModulePath = Assembly.GetExecutingAssembly().Location;
 
             DirectoryInfo coresDirectory = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(processModulePath), "Cores"));
             if (!coresDirectory.Exists)
